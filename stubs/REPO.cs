@@ -34,7 +34,7 @@ public class Enemy : MonoBehaviour
     public bool IsStunned() => stunTimer > 0;
 }
 
-// Walks the enemy's own object straight toward the navmesh point nearest its destination.
+// Walks the enemy's own object straight toward the navmesh point nearest its destination, unless the enemy is stunned.
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     public float DefaultSpeed = 3;
@@ -72,7 +72,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
     {
         overrideTimer -= Time.deltaTime;
 
-        if (!disabled && HasPath())
+        if (!disabled && HasPath() && !GetComponent<Enemy>().IsStunned())
             transform.position = Vector3.MoveTowards(transform.position, destination.Value, (overrideTimer > 0 ? overrideSpeed : DefaultSpeed) * Time.deltaTime);
 
         disabled = false;
@@ -123,15 +123,8 @@ public class EnemyRigidbody : MonoBehaviour
         else
             next = Vector3.MoveTowards(position, goal, followSpeed * deltaTime);
 
-        // A box at the body's height stops it; the highest box under it up to a step of 0.3 m carries it.
+        // The highest box under the body, up to a step of 0.3 m, carries it; the sides of boxes do not stop it.
         Vector3 step = new(next.x, position.y + 0.3f, next.z);
-
-        if (Physics.Boxes.Any(box => step.x > box.min.x && step.x < box.max.x && step.y > box.min.y && step.y < box.max.y && step.z > box.min.z && step.z < box.max.z))
-        {
-            next.x = position.x;
-            next.z = position.z;
-            step = new Vector3(next.x, step.y, next.z);
-        }
 
         if (Physics.Raycast(step, Vector3.down, out RaycastHit ground, 1000, 1) && next.y <= ground.point.y)
         {

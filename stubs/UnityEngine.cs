@@ -41,7 +41,7 @@ namespace UnityEngine
 
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
+        public override string ToString() => FormattableString.Invariant($"({x:0.00}, {y:0.00}, {z:0.00})");
     }
 
     public struct Vector2
@@ -222,9 +222,19 @@ namespace UnityEngine
         public void SetTrigger(string name) => Debug.Log($"animator trigger {name}");
     }
 
+    // Plays for a second; Play while it plays changes nothing.
     public class ParticleSystem : Component
     {
-        public void Play() => Debug.Log($"particles {name} at {transform.position}");
+        private float playingUntil = -1;
+
+        public void Play()
+        {
+            if (Time.time < playingUntil)
+                return;
+
+            playingUntil = Time.time + 1;
+            Debug.Log($"particles {name} at {transform.position}");
+        }
     }
 
     public struct RaycastHit

@@ -220,7 +220,7 @@ public class Scene
 
     private void Print(string line)
     {
-        line = $"{Time.time,6:0.00} {line}";
+        line = string.Create(CultureInfo.InvariantCulture, $"{Time.time,6:0.00} {line}");
         Lines.Add(line);
         output.WriteLine(line);
     }
