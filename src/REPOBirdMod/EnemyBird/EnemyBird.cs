@@ -1010,8 +1010,7 @@ public class EnemyBird : MonoBehaviour
         {
             Vector3 headPosition = playerTarget.localCamera.transform.position + playerTarget.localCamera.transform.forward;
 
-            float jumpHeight = new Vector3(enemy.Rigidbody.transform.position.x, headPosition.y,
-                enemy.Rigidbody.transform.position.z).y - enemy.CenterTransform.position.y;
+            float jumpHeight = headPosition.y - enemy.CenterTransform.position.y;
 
             if (!enemy.OnScreen.GetOnScreen(playerTarget) && jumpHeight > 1 && !playerTarget.isMoving)
                 enemy.Jump.StuckTrigger(targetPosition - enemy.Vision.VisionTransform.position);
@@ -1037,7 +1036,6 @@ public class EnemyBird : MonoBehaviour
         else if (playerTarget && currentState is State.ChaseNavmesh or State.ChaseTowards or State.Transform)
         {
             rotationTarget = Quaternion.LookRotation(playerTarget.transform.position - enemy.Rigidbody.transform.position);
-            rotationTarget.eulerAngles = new Vector3(rotationTarget.eulerAngles.x, rotationTarget.eulerAngles.y, rotationTarget.eulerAngles.z);
         }
         else if (enemy.Rigidbody.velocity.magnitude > 0.1f)
         {
