@@ -772,7 +772,7 @@ public class EnemyBird : MonoBehaviour
         if (enemy.IsStunned())
             return;
 
-        PlayerAvatar playerTarget = null;
+        PlayerAvatar closestPlayer = null;
         float closestDistance = 999;
 
         foreach (PlayerAvatar player in SemiFunc.PlayerGetList())
@@ -785,19 +785,19 @@ public class EnemyBird : MonoBehaviour
             if (distance < 10 && distance < closestDistance)
             {
                 closestDistance = distance;
-                playerTarget = player;
+                closestPlayer = player;
             }
         }
 
-        if (playerTarget)
+        if (closestPlayer)
         {
             if (enemy.Vision.onVisionTriggeredPlayer)
-                this.playerTarget = enemy.Vision.onVisionTriggeredPlayer;
+                playerTarget = enemy.Vision.onVisionTriggeredPlayer;
             else
-                this.playerTarget = playerTarget;
+                playerTarget = closestPlayer;
 
             if (SemiFunc.IsMultiplayer()) photonView.RPC("UpdatePlayerTargetRPC", RpcTarget.All,
-                this.playerTarget.photonView.ViewID);
+                playerTarget.photonView.ViewID);
 
             UpdateState(State.AttackStart);
         }
