@@ -126,7 +126,7 @@ public class EnemyRigidbody : MonoBehaviour
         // The highest box under the body, up to a step of 0.3 m, carries it; the sides of boxes do not stop it.
         Vector3 step = new(next.x, position.y + 0.3f, next.z);
 
-        if (Physics.Raycast(step, Vector3.down, out RaycastHit ground, 1000, 1) && next.y <= ground.point.y)
+        if (Physics.Raycast(step, Vector3.down, out RaycastHit ground, 1000, LayerMask.GetMask("Default")) && next.y <= ground.point.y)
         {
             next.y = ground.point.y;
             enemy.Jump.jumping = false;
