@@ -13,7 +13,7 @@ using State = REPOBirdMod.EnemyBird.State;
 
 namespace REPOBirdMod.Tests;
 
-// Each job of the bird, run through the example host's scene and host events.
+// Each of the bird's behaviours, run through the example host's scene and host events.
 public class BirdTests
 {
     // Runs the host events, one a line, through the example host's scene; the clock stops at the last one.
