@@ -154,7 +154,7 @@ public class EnemyBird : MonoBehaviour
                 break;
 
             case State.MoveBackToNavmesh:
-                StateMoveBackToNavMesh();
+                StateMoveBackToNavmesh();
                 break;
 
             case State.FlyBackToNavmesh:
@@ -486,7 +486,7 @@ public class EnemyBird : MonoBehaviour
             UpdateState(State.MoveBackToNavmesh);
     }
 
-    private void StateMoveBackToNavMesh()
+    private void StateMoveBackToNavmesh()
     {
         if (stateImpulse)
         {
